@@ -28,7 +28,7 @@ public class AccueilScreen : Screen
         if (card?.CardExpiry is DateTime exp && (exp - DateTime.Today).TotalDays < 60)
             Top(Ui.L($"⚠ Votre carte expire le {exp:dd/MM/yyyy} : demandez son renouvellement (au moins 15 jours ouvrables avant).", Ui.Base, Color.DarkRed));
 
-        var today = a.Available()?.end ?? DateTime.Today;
+        var today = a.Available()?.To ?? DateTime.Today;
         var ws = Analyzer.WeekStart(today);
         // The week runs from Analyzer.WeekStart up to the last available day, not up to the real
         // date. For example, if data ends on a Wednesday, only the days up to that Wednesday
@@ -80,7 +80,7 @@ public class AccueilScreen : Screen
         AutoScroll = true;
         Ui.Cols(grid, "Mois", "Cond.", "Travail", "Dispo", "Total", "Nuit", "HS 25 %", "HS 50 %");
         // Covers the current month and the two before it, counted from the first of the month.
-        foreach (var p in a.Periods(m0.AddMonths(-2), today, OvertimeMode.Vehicle25And50Over175And43))
+        foreach (var p in a.Periods(m0.AddMonths(-2), today, OvertimeMode.Mois))
             grid.Rows.Add(p.Label, Fmt.H(p.Conduite), Fmt.H(p.Travail), Fmt.H(p.Dispo), Fmt.H(p.Effectif), Fmt.H(p.Nuit), Fmt.H(p.Hs1), Fmt.H(p.Hs2));
     }
 }

@@ -24,7 +24,11 @@ public class AjoutScreen : Screen
         var d2 = Ui.D(DateTime.Today.AddDays(1)); var h2 = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "HH:mm", ShowUpDown = true, Width = 90, Font = Ui.Base, Value = DateTime.Today.AddHours(6) };
         var type = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Font = Ui.Base, Width = 150 };
         type.Items.AddRange(new object[] { "Repos / pause", "Disponibilité", "Travail", "Conduite" }); type.SelectedIndex = 2;
-        var note = new TextBox { Width = 260, Font = Ui.Base, PlaceholderText = "Motif (ex. chrono en panne)" };
+        var note = new TextBox { Width = 260, Font = Ui.Base,
+#if NET
+            PlaceholderText = "Motif (ex. chrono en panne)"
+#endif
+        };
         var g = Ui.Grid();
         Top(Ui.L("Activité manuelle", Ui.Big));
         Top(Ui.Row(Ui.L("Du"), d1, h1, Ui.L("au"), d2, h2, type, note, Ui.B("Ajouter", (_, _) =>

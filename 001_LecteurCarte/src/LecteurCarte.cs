@@ -7,7 +7,9 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }
 
@@ -79,7 +81,7 @@ namespace LecteurCarte
             var m = A?.Available();
             // With no analyzer or no data, the range ends today; it always starts on the first of
             // that month.
-            var s = m.HasValue ? m.Value.to : Today;
+            var s = m.HasValue ? m.Value.To : Today;
             return (new DateTime(s.Year, s.Month, 1), s);
         }
     }

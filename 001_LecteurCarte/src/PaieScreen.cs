@@ -53,9 +53,9 @@ public class PaieScreen : Screen
             // The card data counts as covering the month only when it starts on or before the
             // first of the month; the end of the available range is not checked. When Available()
             // has no value, the warning shows with empty dates.
-            info.Text = (dispo.HasValue && dispo.Value.from <= debMois)
+            info.Text = (dispo.HasValue && dispo.Value.From <= debMois)
                 ? "Comparaison indicative : vérifiez aussi les taux et montants sur le bulletin."
-                : $"⚠ Les données ne couvrent pas tout le mois ({dispo?.from:dd/MM} → {dispo?.to:dd/MM}) : importez les archives manquantes pour une comparaison complète.";
+                : $"⚠ Les données ne couvrent pas tout le mois ({dispo?.From:dd/MM} → {dispo?.To:dd/MM}) : importez les archives manquantes pour une comparaison complète.";
         }
 
         mois.ValueChanged += (_, _) => Charger();

@@ -14,7 +14,7 @@ public class RapportsScreen : Screen
         du = Ui.D(first); au = Ui.D(last);
         Top(Ui.Row(Ui.L("Période du"), du, Ui.L("au"), au));
         // When no data is available, both dates are shown blank.
-        Top(Ui.L("La période disponible est : " + AppState.A.Available()?.start.ToString("dd/MM/yyyy") + " - " + AppState.A.Available()?.end.ToString("dd/MM/yyyy"),
+        Top(Ui.L("La période disponible est : " + AppState.A.Available()?.From.ToString("dd/MM/yyyy") + " - " + AppState.A.Available()?.To.ToString("dd/MM/yyyy"),
             Ui.Base, Color.DimGray));
         var grid = Top(new FlowLayoutPanel { AutoSize = true, Padding = new Padding(4, 12, 4, 4) });
         Button Btn(string text, Func<DateTime, DateTime, ReportDoc> make, string file)

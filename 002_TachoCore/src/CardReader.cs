@@ -76,7 +76,7 @@ public class CardReader : IDisposable
 
     public List<string> ListReaders()
     {
-        int rc = SCardEstablishContext(0, 0, 0, out ctx);
+        int rc = SCardEstablishContext(0, IntPtr.Zero, IntPtr.Zero, out ctx);
         if (rc != 0) throw new IOException(Err(rc));
         int len = 0;
         rc = SCardListReaders(ctx, null, null, ref len);
@@ -104,7 +104,7 @@ public class CardReader : IDisposable
         var req = new IoReq { Proto = proto, Len = 8 };
         byte[] rbuf = new byte[260];
         int rlen = rbuf.Length;
-        int rc = SCardTransmit(card, ref req, apdu, apdu.Length, 0, rbuf, ref rlen);
+        int rc = SCardTransmit(card, ref req, apdu, apdu.Length, IntPtr.Zero, rbuf, ref rlen);
         if (rc != 0) throw new IOException(Err(rc));
         if (rlen < 2) throw new IOException("Réponse de carte invalide.");
         // The status word is always the last two bytes of the response; everything before it is
@@ -284,7 +284,7 @@ public class CardReader : IDisposable
     {
         // Each release is guarded separately so a failed disconnect does not stop the context from
         // being released.
-        try { if (card != 0) SCardDisconnect(card, 0); } catch { }
-        try { if (ctx != 0) SCardReleaseContext(ctx); } catch { }
+        try { if (card != IntPtr.Zero) SCardDisconnect(card, 0); } catch { }
+        try { if (ctx != IntPtr.Zero) SCardReleaseContext(ctx); } catch { }
     }
 }

@@ -264,10 +264,10 @@ public static class DddParser
                 var minute = v & 0b0000011111111111;
                 if (minute >= 1440) continue;
                 day.Changes.Add(new ActivityChange(day.DateUtc.AddMinutes(minute),
-                    slot: (Act)((v >> 11) & 0b11),
-                    driving: (v & 0b1000000000000000) != 0,
-                    card: (v & 0b0100000000000000) != 0,
-                    crew: (v & 0b0010000000000000) != 0));
+                    Activity: (Act)((v >> 11) & 0b11),
+                    Slot2: (v & 0b1000000000000000) != 0,
+                    Crew: (v & 0b0100000000000000) != 0,
+                    CardNotInserted: (v & 0b0010000000000000) != 0));
             }
             if (bdate > 0) days.Add(day);
             if (p == oldest || prev == 0) break; // cyclique terminé / pointeurs invalides

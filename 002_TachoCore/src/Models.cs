@@ -12,7 +12,7 @@ public class Settings
     public decimal MajFeriePct { get; set; }
     public string NightStart { get; set; } = "21:00";
     public string NightEnd { get; set; } = "06:00";
-    public SplitMode Decoupage { get; set; } = SplitMode.Minuit;
+    public SplitMode Decoupage { get; set; } = SplitMode.AuVoyage;
     public OvertimeMode Mode { get; set; } = OvertimeMode.Mois;
     // seuils des 3 modes (défaut mensualisation 35h : 151,67/186,33/216)
     public double Hs1Semaine { get; set; } = 35;

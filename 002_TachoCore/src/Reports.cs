@@ -95,7 +95,7 @@ public static class Reports
         // Each colour legend line is printed only when at least one row of that colour was added.
         if (usedYellow) sb.AppendLine("En jaune : journées ajoutées à la main (non enregistrées sur la carte) ou codes journée.");
         if (usedRed) sb.AppendLine("En rouge : journées corrigées à la main. Les données d'origine de la carte ne sont jamais modifiées.");
-        sb.AppendLine($"Tr. effectif = conduite + travail + disponibilité (temps de service). Nuit comptée de {a.S.NightStart} à {a.S.NightEnd} (travail effectif uniquement). Découpage {(a.S.Decoupage == Decoupage.Voyage ? "au voyage (service de nuit daté du jour de début)" : "calendaire")}.");
+        sb.AppendLine($"Tr. effectif = conduite + travail + disponibilité (temps de service). Nuit comptée de {a.S.NightStart} à {a.S.NightEnd} (travail effectif uniquement). Découpage {(a.S.Decoupage == SplitMode.AuVoyage ? "au voyage (service de nuit daté du jour de début)" : "calendaire")}.");
         sb.AppendLine($"Heures sup calculées par {a.S.Mode.ToString().ToLower()} sur les services de la période ; les lignes HS ne montrent que la majoration (la base est comptée dans « heures de base »).");
         sb.AppendLine("Frais : avenant n°81 du 2/12/2025 (CCN transports routiers), applicable au 1/1/2026. Montants bruts indicatifs ; les primes sont souvent payées avec un mois de décalage.");
         doc.Text(sb.ToString().TrimEnd(), 8);
