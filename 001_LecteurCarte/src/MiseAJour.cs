@@ -6,7 +6,7 @@ namespace LecteurCarte;
 /// <summary>Vérification des mises à jour par Updater : silencieuse au démarrage, avec réponse depuis « À propos ».</summary>
 public static class MiseAJour
 {
-    public static async Task Verifier(bool manuel)
+    public static async void Verifier(bool manuel)
     {
         try
         {

@@ -10,7 +10,7 @@ public class PremierDemarrageForm : Form
         Controls.Add(new PropertyGrid { Dock = DockStyle.Fill, SelectedObject = AppState.Store.Parametres, PropertySort = PropertySort.Alphabetical, ToolbarVisible = false });
         Controls.Add(Ui.Row(Ui.B("📂  Importer un fichier de carte (.ddd)", (_, _) => ArchivesScreen.ImportFiles()), Ui.B("Terminer", (_, _) => Close())));
         var intro = Ui.L("Bienvenue ! Vérifiez vos paramètres (taux horaire, nuit, indemnités…) puis importez un fichier de carte, ou lisez votre carte depuis le menu « Lire ma carte ».", Ui.Base);
-        intro.Dock = DockStyle.Top; intro.MaximumSize = new Size(780, 0);
+        intro.Dock = DockStyle.Top; intro.AutoSize = false; intro.Height = 48;
         Controls.Add(intro);
         FormClosed += (_, _) => { AppState.Store.Parametres.PremierDemarrageFait = true; AppState.Save(); };
         foreach (Control c in Controls) Ui.Apply(c);

@@ -53,6 +53,9 @@ public class AppTests
         Fresh();
         Raccourci.PremierLancement();
         Assert.False(AppState.Store.Parametres.RaccourciCree);
+        AppState.Store.Parametres.PremierDemarrageFait = false;
+        using (var first = new PremierDemarrageForm()) { first.Show(); first.Close(); }
+        Assert.True(UserStore.Load(AppState.DataFile).Parametres.PremierDemarrageFait);
         using var form = new MainForm();
         try
         {

@@ -101,7 +101,7 @@ public class CardMergeTests
 /// <summary>Small card days in UTC; March 2026 is UTC+1 in Paris, May to October UTC+2.</summary>
 public static class Cards
 {
-    public static Analyzer An(DddBuilder b, Action<Settings>? set = null, UserStore? st = null)
+    public static Analyzer An(DddBuilder b, Action<Settings> set = null, UserStore st = null)
     {
         st ??= new UserStore();
         set?.Invoke(st.Parametres);
