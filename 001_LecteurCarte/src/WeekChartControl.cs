@@ -35,7 +35,8 @@ public class WeekChartControl : PictureBox
         int w = Math.Max(600, Width);
         using var bmp = new SKBitmap(w, (int)Math.Ceiling(WeekChart.Height(days, w, 1f)));
         using (var c = new SKCanvas(bmp)) WeekChart.Draw(c, days, w, 1f, night, Palette.Of(AppState.A.S.Theme), AppState.A.S);
-        using var data = SKImage.FromBitmap(bmp).Encode(SKEncodedImageFormat.Png, 100);
+        using var img = SKImage.FromBitmap(bmp);
+        using var data = img.Encode(SKEncodedImageFormat.Png, 100);
         var old = Image;
         Image = new Bitmap(new MemoryStream(data.ToArray()));
         old?.Dispose();
