@@ -22,7 +22,7 @@ public static class Updater
     public const string BaseUrl = "https://mises-a-jour.example/";
     /// <summary>Canal de mise à jour.</summary>
     public static string Canal => "partage";
-    public static string ManifestUrl => BaseUrl + Canal + ".json";
+    public static string ManifestUrl => (Environment.GetEnvironmentVariable("LECTEURCARTE_MAJ") is { Length: > 0 } maj ? maj : BaseUrl) + Canal + ".json";
 
     /// <summary>Parse et valide un manifeste JSON (lève si incohérent).</summary>
     public static UpdateManifest Parse(string json)
