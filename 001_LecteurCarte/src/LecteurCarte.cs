@@ -121,7 +121,7 @@ namespace LecteurCarte
             {
                 ((Button)side.Controls[1]).PerformClick();
                 Raccourci.PremierLancement();
-                if (!AppState.Store.Parametres.PremierDemarrageFait)
+                if (AppState.Store?.Parametres.PremierDemarrageFait == false)
                 {
                     new PremierDemarrageForm().ShowDialog(this);
                     // The first-start dialog may change settings or archives, so the data is
@@ -175,9 +175,9 @@ namespace LecteurCarte
         }
         void OfferSimpleDriverImport()
         {
-            // The import is only offered while no archives are registered, so it never repeats
-            // once data exists.
-            if (AppState.Store.Archives.Count > 0 || !Directory.Exists(AppState.SimpleDriverDir)) return;
+            // The import is only offered while a store is loaded and no archives are registered, so
+            // it never repeats once data exists.
+            if (AppState.Store == null || AppState.Store.Archives.Count > 0 || !Directory.Exists(AppState.SimpleDriverDir)) return;
             var r = MessageBox.Show(
                 $"Des archives SimpleDriver ont été trouvées dans\n{AppState.SimpleDriverDir}\n\n" +
                 "Voulez-vous les importer maintenant ?\n(Les fichiers sont copiés, les originaux ne sont pas modifiés.)",

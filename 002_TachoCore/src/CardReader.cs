@@ -76,6 +76,7 @@ public class CardReader : IDisposable
 
     public List<string> ListReaders()
     {
+        if (ctx != IntPtr.Zero) SCardReleaseContext(ctx);
         int rc = SCardEstablishContext(0, IntPtr.Zero, IntPtr.Zero, out ctx);
         if (rc != 0) throw new IOException(Err(rc));
         int len = 0;

@@ -32,16 +32,17 @@ public static class Holidays
     }
     /// <summary>
     /// Builds the dictionary on each call; Ascension is Easter plus 39 days, Whit Monday plus 50.
+    /// When Ascension falls on 1 or 8 May, the day is kept once, under the name "Ascension".
     /// </summary>
     public static Dictionary<DateTime, string> Of(int y)
     {
         var e = Easter(y);
         return new()
         {
-            { new DateTime(y,1,1),"Jour de l'an" }, { e.AddDays(1),"Lundi de Pâques" }, { new DateTime(y,5,1),"1er mai" },
-            { new DateTime(y,5,8),"8 mai 1945" }, { e.AddDays(39),"Ascension" }, { e.AddDays(50),"Lundi de Pentecôte" },
-            { new DateTime(y,7,14),"Fête nationale" }, { new DateTime(y,8,15),"Assomption" }, { new DateTime(y,11,1),"Toussaint" },
-            { new DateTime(y,11,11),"Armistice" }, { new DateTime(y,12,25),"Noël" }
+            [new DateTime(y,1,1)] = "Jour de l'an", [e.AddDays(1)] = "Lundi de Pâques", [new DateTime(y,5,1)] = "1er mai",
+            [new DateTime(y,5,8)] = "8 mai 1945", [e.AddDays(39)] = "Ascension", [e.AddDays(50)] = "Lundi de Pentecôte",
+            [new DateTime(y,7,14)] = "Fête nationale", [new DateTime(y,8,15)] = "Assomption", [new DateTime(y,11,1)] = "Toussaint",
+            [new DateTime(y,11,11)] = "Armistice", [new DateTime(y,12,25)] = "Noël"
         };
     }
     public static bool IsHoliday(DateTime d) => Of(d.Year).ContainsKey(d.Date);

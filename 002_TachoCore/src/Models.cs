@@ -151,11 +151,11 @@ public class UserStore
     {
         try
         {
-            // A missing, unreadable or malformed file yields an empty store instead of an error,
-            // so a later Save overwrites whatever was there.
+            // Only a missing file yields an empty store; an unreadable or malformed one throws, so
+            // the caller reports it and no later Save overwrites it.
             if (File.Exists(path)) return JsonSerializer.Deserialize<UserStore>(File.ReadAllText(path), Opt) ?? new();
         }
-        catch { }
+        catch (FileNotFoundException) { }
 
         return new();
     }

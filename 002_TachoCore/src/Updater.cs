@@ -67,8 +67,9 @@ public static class Updater
 
     public static async Task<UpdateManifest> FetchAsync(HttpClient? http = null)
     {
-        // Without an injected client a new one is created on each call and never disposed.
-        http ??= new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        // Without an injected client a new one is created for this call and disposed at its end.
+        using var own = http == null ? new HttpClient { Timeout = TimeSpan.FromSeconds(15) } : null;
+        http ??= own;
         // The tick count makes each query string unique so intermediate caches serve a fresh
         // manifest.
         var json = await http.GetStringAsync(ManifestUrl + "?t=" + DateTime.UtcNow.Ticks); // anti-cache
@@ -83,7 +84,8 @@ public static class Updater
     /// <summary>Télécharge l'exe, vérifie le SHA-256, renvoie le chemin du fichier staged (exception si corrompu).</summary>
     public static async Task<string> DownloadAsync(UpdateManifest m, HttpClient? http = null)
     {
-        http ??= new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
+        using var own = http == null ? new HttpClient { Timeout = TimeSpan.FromMinutes(5) } : null;
+        http ??= own;
         var dir = Path.Combine(Path.GetTempPath(), "LecteurCarte-maj");
         Directory.CreateDirectory(dir);
         // The file name embeds the manifest's Version; a second download of the same version

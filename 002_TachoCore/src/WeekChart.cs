@@ -164,13 +164,13 @@ public static class WeekChart
     private static float LegendHeight(float width, float s)
     {
         using var p = Txt(13f * s, SKColors.Black);
-        float x = 0f; int rows = 1;
+        float x = 4 * s; int rows = 1;
         foreach (var (txt, _, _) in LegendItems)
         {
             float cw = 42 * s + p.MeasureText(txt);
-            // Same flow as the legend drawing in Draw, each item taking 42*s plus its text width,
-            // so the reserved height matches the rows painted there.
-            if (x > 0 && x + cw > width) { rows++; x = 0; }
+            // Same flow as the legend drawing in Draw (rows start at 4*s), each item taking 42*s plus
+            // its text width, so the reserved height matches the rows painted there.
+            if (x > 4 * s && x + cw > width) { rows++; x = 4 * s; }
             x += cw;
         }
         return rows * LegendH * s;

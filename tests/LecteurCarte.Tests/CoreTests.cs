@@ -163,6 +163,8 @@ public class AnalyzerTests
         Assert.Equal((0.0, 180.0, 0.0), (a.Services[1].Dimanche, a.Services[1].Ferie, a.Services[1].Nuit));
         Assert.Equal(120.0, a.Services[2].Nuit);
         Assert.Equal(120.0, a.Services[2].Ferie);
+        // In 2008 Ascension falls on 1 May; 8 May is still a holiday.
+        Assert.Equal(120.0, Cards.An(new DddBuilder().Day(new DateTime(2008, 5, 8), (6, Act.Travail), (8, Act.Repos))).Services[0].Ferie);
     }
 
     [Fact]
@@ -371,8 +373,10 @@ public class UserStoreTests
         Assert.Contains("\"Calendaire\"", File.ReadAllText(path));
         var back = UserStore.Load(path);
         Assert.Equal((SplitMode.Calendaire, Act.Dispo, "panne", 12.5m), (back.Parametres.Decoupage, back.ActivitesManuelles[0].Activite, back.ActivitesManuelles[0].Note, back.Frais[0].Peage));
-        File.WriteAllText(path, "{ pas du json");
-        Assert.Empty(UserStore.Load(path).Archives);
-        Assert.Equal(SplitMode.AuVoyage, UserStore.Load(path).Parametres.Decoupage);
+        // A file that no longer parses is reported and kept, never read as an empty store.
+        File.WriteAllText(path, "{ \"Parametres\": { \"Decoupage\": \"PasUnMode\" } }");
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => UserStore.Load(path));
+        Assert.Contains("PasUnMode", File.ReadAllText(path));
+        Assert.Empty(UserStore.Load(path + ".absent").Archives);
     }
 }
