@@ -51,9 +51,9 @@ public class PaieScreen : Screen
             // on the first day of the bulletin month.
             var debMois = DateTime.ParseExact(b.Mois, "yyyy-MM", null);
             // The card data counts as covering the month only when it starts on or before the
-            // first of the month; the end of the available range is not checked. When Available()
-            // has no value, the warning shows with empty dates.
-            info.Text = (dispo.HasValue && dispo.Value.From <= debMois)
+            // first of the month and reaches its last day. When Available() has no value, the
+            // warning shows with empty dates.
+            info.Text = (dispo.HasValue && dispo.Value.From <= debMois && dispo.Value.To >= debMois.AddMonths(1).AddDays(-1))
                 ? "Comparaison indicative : vérifiez aussi les taux et montants sur le bulletin."
                 : $"⚠ Les données ne couvrent pas tout le mois ({dispo?.From:dd/MM} → {dispo?.To:dd/MM}) : importez les archives manquantes pour une comparaison complète.";
         }

@@ -18,11 +18,9 @@ public class ReportViewer : Form
         var host = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Ui.Side };
         foreach (string f in pages)
         {
-            // The stream is closed after the loop pass while the image stays on the PictureBox, so
-            // the temp file is not held open and a later save to the same temp name can overwrite
-            // it.
-            using var fs = File.OpenRead(f);
-            var img = Image.FromStream(fs);
+            // The image keeps its own in-memory copy of the file for its whole lifetime, so the temp
+            // file is not held open and a later save to the same temp name can overwrite it.
+            var img = Image.FromStream(new MemoryStream(File.ReadAllBytes(f)));
             host.Controls.Add(new PictureBox { Image = img, SizeMode = PictureBoxSizeMode.AutoSize, Margin = new Padding(10) });
         }
         Controls.Add(host);
