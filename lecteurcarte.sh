@@ -7,7 +7,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 gcc -shared -fPIC -O2 -Wall -o stubs/winscard/libwinscard.so stubs/winscard/winscard.c
 if [ "${1:-}" = test ]; then exec dotnet test LecteurCarte.sln; fi
-dotnet build 001_LecteurCarte/LecteurCarte.csproj -nologo -v q
+dotnet build LecteurCarte/LecteurCarte.csproj -nologo -v q
 export LECTEURCARTE_CARTE="${LECTEURCARTE_CARTE-$PWD/stubs/carte-exemple.ddd}"
-exe=001_LecteurCarte/bin/Debug/net48/LecteurCarte.exe
+exe=LecteurCarte/bin/Debug/net48/LecteurCarte.exe
 if [ -n "${DISPLAY:-}" ]; then exec mono "$exe"; else exec xvfb-run -a mono "$exe"; fi
