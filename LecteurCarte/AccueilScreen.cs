@@ -33,7 +33,7 @@ public class AccueilScreen : Screen
         // The week runs from Analyzer.WeekStart up to the last available day, not up to the real
         // date. For example, if data ends on a Wednesday, only the days up to that Wednesday
         // count.
-        double dispo = a.Services.Where(s => s.Date >= ws && s.Date <= today).Sum(s => s.Conduite);
+        double semaine = a.Services.Where(s => s.Date >= ws && s.Date <= today).Sum(s => s.Conduite);
         // These are the seven days just before this week's start; together with the current week
         // they give the 90h two-week total.
         double prev = a.Services.Where(s => s.Date >= ws.AddDays(-7) && s.Date < ws).Sum(s => s.Conduite);
@@ -50,7 +50,7 @@ public class AccueilScreen : Screen
             if (ra < 660 && ra >= 540) reduits++;
         }
         var box = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(4) };
-        void card_(string t, string v, string sub, bool bad)
+        void Tuile(string t, string v, string sub, bool bad)
         {
             // Labels docked to the top stack in reverse order of adding, so the title added last
             // ends up on top.
@@ -62,12 +62,12 @@ public class AccueilScreen : Screen
         }
         // Limits are in minutes: 56h equals 3360. The remainder is clamped at 0 so an overrun
         // never shows a negative value.
-        card_("Conduite cette semaine", Fmt.H(dispo), "reste " + Fmt.H(Math.Max(0, 56 * 60 - dispo)) + " sur 56h", dispo > 56 * 60);
-        card_("Conduite sur 2 semaines", Fmt.H(dispo + prev), "reste " + Fmt.H(Math.Max(0, 90 * 60 - dispo - prev)) + " sur 90h", dispo + prev > 90 * 60);
+        Tuile("Conduite cette semaine", Fmt.H(semaine), "reste " + Fmt.H(Math.Max(0, 56 * 60 - semaine)) + " sur 56h", semaine > 56 * 60);
+        Tuile("Conduite sur 2 semaines", Fmt.H(semaine + prev), "reste " + Fmt.H(Math.Max(0, 90 * 60 - semaine - prev)) + " sur 90h", semaine + prev > 90 * 60);
         // Overtime starts above Hs1Mois hours. For example, with Hs1Mois 151.67 and 160h worked,
         // 8h20 is shown as overtime.
-        card_($"Heures du mois ({m0:MMMM})", Fmt.H(mois), mois > s.Hs1Mois * 60 ? "dont HS : " + Fmt.H(mois - s.Hs1Mois * 60) : "HS à partir de " + Fmt.H(s.Hs1Mois * 60), false);
-        card_("Repos journaliers réduits", $"{reduits} / 3", "depuis le dernier repos hebdo", reduits > 3);
+        Tuile($"Heures du mois ({m0:MMMM})", Fmt.H(mois), mois > s.Hs1Mois * 60 ? "dont HS : " + Fmt.H(mois - s.Hs1Mois * 60) : "HS à partir de " + Fmt.H(s.Hs1Mois * 60), false);
+        Tuile("Repos journaliers réduits", $"{reduits} / 3", "depuis le dernier repos hebdo", reduits > 3);
         Top(box);
 
         Top(Ui.L("Dernière semaine", Ui.Big));

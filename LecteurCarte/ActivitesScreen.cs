@@ -79,7 +79,7 @@ public class ActiviteJourScreen : Screen
         var a = AppState.A;
         // The chart opens on the week holding the last available day, or today when nothing is
         // available.
-        week = Analyzer.WeekStart(a.Available()?.Item2 ?? DateTime.Today);
+        week = Analyzer.WeekStart(a.Available()?.To ?? DateTime.Today);
         pick = Ui.D(week);
         st = AppState.Store.Parametres;
         chart = new WeekChartControl();

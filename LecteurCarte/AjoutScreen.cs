@@ -56,7 +56,7 @@ public class AjoutScreen : Screen
         {
             // The combo items were added in DayCodes order, so the selected index maps straight
             // back to its code.
-            st.CodesJournee.Add(new DayCode { Date = dc.Value.Date, Code = UserStore.DayCodes[code.SelectedIndex].Item1 });
+            st.CodesJournee.Add(new DayCode { Date = dc.Value.Date, Code = UserStore.DayCodes[code.SelectedIndex].Code });
             AppState.Save(); AppState.Reload();
         }), Ui.B("Supprimer la ligne sélectionnée", (_, _) =>
         {
@@ -82,7 +82,7 @@ public class AjoutScreen : Screen
         {
             // An unknown code gives a default tuple, so its label comes out null and the row shows
             // only the code and the dash.
-            int r = g.Rows.Add("Code journée", d.Date.ToString("dd/MM/yyyy"), "", "", d.Code + " — " + UserStore.DayCodes.FirstOrDefault(x => x.Item1 == d.Code).Item2, "");
+            int r = g.Rows.Add("Code journée", d.Date.ToString("dd/MM/yyyy"), "", "", d.Code + " — " + UserStore.DayCodes.FirstOrDefault(x => x.Code == d.Code).Libelle, "");
             g.Rows[r].Tag = d;
             Ui.Paint(g.Rows[r], Ui.Yellow, false);
         }

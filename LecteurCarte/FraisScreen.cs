@@ -168,8 +168,8 @@ public class FraisScreen : Screen
                 foreach (var m in Money) cells.Add(((decimal)typeof(FraisJour).GetProperty(m).GetValue(f)).ToString("0.00"));
                 // Any stored entry for the day counts as manual, so its overnight origin shows as
                 // a manual entry instead of the detected note.
-                var fromAuto = AppState.Store.Frais.Any(x => x.Date.Date == d);
-                cells.Add(f.Decoucher1Repas || f.Decoucher2Repas ? (fromAuto ? "Saisie manuelle" : "Auto : " + f.Note.Replace("Découcher détecté : ", "")) : "");
+                var manuel = AppState.Store.Frais.Any(x => x.Date.Date == d);
+                cells.Add(f.Decoucher1Repas || f.Decoucher2Repas ? (manuel ? "Saisie manuelle" : "Auto : " + f.Note.Replace("Découcher détecté : ", "")) : "");
                 // The date in Tag is the key used by the edit handler and by the reset button.
                 int r = g.Rows.Add(cells.ToArray()); g.Rows[r].Tag = d;
                 if (f.Decoucher1Repas || f.Decoucher2Repas) Ui.Paint(g.Rows[r], Ui.Red, false);

@@ -12,7 +12,7 @@ public class PaieScreen : Screen
 
         var mois = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "MMMM yyyy", ShowUpDown = true,
             Font = Ui.Base, Width = 180, Value = DateTime.Today.AddMonths(-1) };
-        NumericUpDown hb = Bq(400), h25 = Bq(100), h50 = Bq(100), hn = Bq(300), cc = Bq(31, 0), pd = Bq(31, 0), dec = Bq(31, 0);
+        NumericUpDown hb = Champ(400), h25 = Champ(100), h50 = Champ(100), hn = Champ(300), cc = Champ(31, 0), pd = Champ(31, 0), dec = Champ(31, 0);
         var decal = new CheckBox { Text = "Primes (nuit, paniers, découchers) payées avec un mois de décalage", Checked = true, AutoSize = true, Font = Ui.Base };
         var g = Ui.Grid(); Ui.Cols(g, "Ligne", "Calculé (carte + saisies)", "Fiche de paie", "Écart");
         var info = Ui.L("", Ui.Small, Color.DimGray);
@@ -73,6 +73,6 @@ public class PaieScreen : Screen
     /// Two decimal places with 0.25 steps suit hours (for example 151.67), while dec = 0 gives
     /// whole counts with steps of 1. The minimum stays at the control default.
     /// </summary>
-    internal static NumericUpDown Bq(decimal max, int dec = 2) => new() { Maximum = max, DecimalPlaces = dec, Width = 110, Font = Ui.Base,
+    internal static NumericUpDown Champ(decimal max, int dec = 2) => new() { Maximum = max, DecimalPlaces = dec, Width = 110, Font = Ui.Base,
         Increment = dec == 0 ? 1 : 0.25m };
 }

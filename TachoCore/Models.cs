@@ -60,7 +60,7 @@ public class Settings
     /// <summary>Dossier d'archivage des PDF.</summary>
     public string DossierArchives { get; set; } = "";
     /// <summary>(premier seuil, second seuil, plafond) pour le mode choisi.</summary>
-    public (double mi, double hs, double max) Thresholds() => Mode switch
+    public (double hs1, double hs2, double max) Thresholds() => Mode switch
     {
         OvertimeMode.Semaine => (Hs1Semaine, Hs2Semaine, MaxSemaine),
         OvertimeMode.Quatorzaine => (Hs1Quatorzaine, Hs2Quatorzaine, MaxQuatorzaine),

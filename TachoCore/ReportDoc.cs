@@ -51,7 +51,7 @@ public class ReportDoc
     /// <summary>Bandeau gris de section ("Liste des violations", etc.)</summary>
     public void Band(string t, float size = 10, float width = 200) =>
         blocks.Add(new TextBlock { Text = t, Size = size, Bold = true, Bg = Grey, BgWidth = width });
-    public void Space(float h = 8) => blocks.Add(new SpaceBlock { Hh = h });
+    public void Space(float h = 8) => blocks.Add(new SpaceBlock { Height = h });
     public void NewPage() => blocks.Add(new PageBreak());
     /// <summary>Tableau : colonnes relatives, chaque cellule dessinée dans sa case. Largeur = fraction de la zone, centrée.</summary>
     public void Table(float[] relWidths, string[] header, IEnumerable<(string[] cells, SKColor color, bool bold)> rows,
@@ -131,8 +131,8 @@ public class ReportDoc
     }
     private class SpaceBlock : Block
     {
-        public float Hh;
-        public override float Measure(ReportDoc d) => Hh;
+        public float Height;
+        public override float Measure(ReportDoc d) => Height;
     }
     private class PageBreak : Block { public override float Measure(ReportDoc d) => 0; }
 
@@ -173,7 +173,7 @@ public class ReportDoc
             switch (b)
             {
                 case PageBreak: NewP(); break;
-                case SpaceBlock s: y += s.Hh; break;
+                case SpaceBlock s: y += s.Height; break;
                 case TextBlock t:
                     var lines = Lines(t.Text, t.Size, t.Bold, W - 2 * Margin);
                     var lh = t.Size * 1.3f;

@@ -68,7 +68,7 @@ public static class Reports
                 {
                     // An unknown code falls back to the raw code, because FirstOrDefault on the
                     // tuple list gives a null label.
-                    string label = UserStore.DayCodes.FirstOrDefault(x => x.Item1 == c.Code).Item2 ?? c.Code;
+                    string label = UserStore.DayCodes.FirstOrDefault(x => x.Code == c.Code).Libelle ?? c.Code;
                     rows.Add(([c.Date.ToString("ddd dd/MM", Fmt.Fr) + " (" + c.Code + ")", label, "", "", "", "", "", "", "", ""], ReportDoc.Yellow, false));
                     usedYellow = true;
                 }
