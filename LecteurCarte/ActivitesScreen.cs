@@ -46,15 +46,14 @@ public class ActivitesScreen : Screen
                 _ => (AppState.A.S.Hs1Mois, AppState.A.S.Hs2Mois, AppState.A.S.MaxMois),
             };
             var bar = System.Drawing.Rectangle.Inflate(e.CellBounds, -4, -7);
-            double max2 = max;
             // Effectif is in minutes while the thresholds are in hours; e.g. 2,700 min is 45 h,
             // past a 35 h first threshold, so the bar takes the driving colour.
             using (var br = new System.Drawing.SolidBrush(p.Effectif / 60.0 > h1 ? Ui.CConduite : Ui.CTravail))
-                e.Graphics.FillRectangle(br, bar.X, bar.Y, (float)(bar.Width * Math.Min(1, (p.Effectif / 60.0) / max2)), bar.Height);
+                e.Graphics.FillRectangle(br, bar.X, bar.Y, (float)(bar.Width * Math.Min(1, (p.Effectif / 60.0) / max)), bar.Height);
             using (var pen = new System.Drawing.Pen(Ui.Line)) e.Graphics.DrawRectangle(pen, bar);
             // Marker positions are the thresholds as fractions of max; h1 35 and max 48 put the
             // orange line at about 73 % of the width.
-            float x1 = bar.X + (float)(bar.Width * h1 / max2), x2 = bar.X + (float)(bar.Width * h2 / max2);
+            float x1 = bar.X + (float)(bar.Width * h1 / max), x2 = bar.X + (float)(bar.Width * h2 / max);
             using var op = new System.Drawing.Pen(System.Drawing.Color.Orange, 2); using var rp = new System.Drawing.Pen(System.Drawing.Color.Red, 2);
             e.Graphics.DrawLine(op, x1, bar.Y - 3, x1, bar.Bottom + 3);
             e.Graphics.DrawLine(rp, x2, bar.Y - 3, x2, bar.Bottom + 3);

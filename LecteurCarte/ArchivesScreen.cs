@@ -7,7 +7,7 @@ public class ArchivesScreen : Screen
         var card = AppState.Card;
         Top(Ui.Row(
             Ui.B("Importer un fichier (.ddd, .c1b, .esm…)", (_, _) => ImportFiles()),
-            Ui.B("Importer les archives SimpleDriver", (_, _) => ImportFolder(@"C:\ProgramData\Opsilog\SimpleDriver\Archives")),
+            Ui.B("Importer les archives SimpleDriver", (_, _) => ImportFolder(AppState.SimpleDriverDir)),
             Ui.B("Importer un dossier…", (_, _) => { using var d = new FolderBrowserDialog(); if (d.ShowDialog() == DialogResult.OK) ImportFolder(d.SelectedPath); }),
             Ui.B("Ouvrir le dossier des archives", (_, _) => System.Diagnostics.Process.Start("explorer.exe", AppState.ArchiveDir))));
         if (card != null)

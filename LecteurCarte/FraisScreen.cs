@@ -60,7 +60,6 @@ public class FraisScreen : Screen
             "Passez la souris sur un en-tête pour son intitulé complet.", Ui.Small, Color.DimGray);
         help.MaximumSize = new Size(1600, 0);
         Top(help);
-        help.SizeChanged += (_, _) => { };
         Resize += (_, _) => help.MaximumSize = new Size(Math.Max(300, Width - 40), 0);
         Fill(g); // se remplit, donc visible sans fenêtre maximisée
 

@@ -61,15 +61,14 @@ public static class PayCalc
             r.FraisReels += f.FraisReels + f.Carburant + f.Peage + f.Divers;
         }
         var rate = s.TauxHoraire;
-        var (th1b, th2b, _) = s.Thresholds();
         string Hh(double w) => Fmt.H(w * 60);
         // Minutes are converted to hours before applying rate and percentage, rounded to cents per
         // line; e.g. 90 min at 12 €/h and 25 % gives 4.50.
         decimal Amt(double min, decimal pct) => Math.Round((decimal)(min / 60) * rate * pct / 100, 2);
         string Pct(decimal p) => Fmt.Eur(Math.Round(rate * p / 100, 2)).Replace(" €", "") + " €/h";
         string unit = s.Mode switch { OvertimeMode.Semaine => "/sem.", OvertimeMode.Quatorzaine => "/quat.", _ => "/mois" };
-        r.Lines.Add(new PayLine { Ligne = $"Heures sup {s.MajHs1Pct:0.##} % ({Hh(th1b)} à {Hh(th2b)}{unit})", Quantite = Fmt.H(r.Hs1), Taux = $"+{s.MajHs1Pct:0.##} % ({Pct(s.MajHs1Pct)})", Montant = Amt(r.Hs1, s.MajHs1Pct), Minutes = r.Hs1 });
-        r.Lines.Add(new PayLine { Ligne = $"Heures sup {s.MajHs2Pct:0.##} % ({Hh(th2b)} à {Hh(th3)}{unit})", Quantite = Fmt.H(r.Hs2), Taux = $"+{s.MajHs2Pct:0.##} % ({Pct(s.MajHs2Pct)})", Montant = Amt(r.Hs2, s.MajHs2Pct), Minutes = r.Hs2 });
+        r.Lines.Add(new PayLine { Ligne = $"Heures sup {s.MajHs1Pct:0.##} % ({Hh(th1)} à {Hh(th2)}{unit})", Quantite = Fmt.H(r.Hs1), Taux = $"+{s.MajHs1Pct:0.##} % ({Pct(s.MajHs1Pct)})", Montant = Amt(r.Hs1, s.MajHs1Pct), Minutes = r.Hs1 });
+        r.Lines.Add(new PayLine { Ligne = $"Heures sup {s.MajHs2Pct:0.##} % ({Hh(th2)} à {Hh(th3)}{unit})", Quantite = Fmt.H(r.Hs2), Taux = $"+{s.MajHs2Pct:0.##} % ({Pct(s.MajHs2Pct)})", Montant = Amt(r.Hs2, s.MajHs2Pct), Minutes = r.Hs2 });
         r.Lines.Add(new PayLine { Ligne = "Heures de base (travail effectif)", Quantite = Fmt.H(r.Effectif), Taux = Fmt.Eur(rate).Replace(" €", "") + " €/h", Montant = Math.Round((decimal)(r.Effectif / 60) * rate, 2), Minutes = r.Effectif });
         r.Lines.Add(new PayLine { Ligne = $"Majoration nuit {s.MajNuitPct:0.##} % ({s.NightStart.Replace(":00", "h")} à {s.NightEnd.Replace(":00", "h")})", Quantite = Fmt.H(r.Nuit), Taux = Pct(s.MajNuitPct), Montant = Amt(r.Nuit, s.MajNuitPct), Color = "blue", Minutes = r.Nuit });
         r.Lines.Add(new PayLine { Ligne = $"Heures du dimanche (+{s.MajDimanchePct:0.##} %{(s.MajDimanchePct == 0 ? ", taux à renseigner selon contrat/CCN" : "")})", Quantite = Fmt.H(r.Dimanche), Taux = Pct(s.MajDimanchePct), Montant = Amt(r.Dimanche, s.MajDimanchePct), Color = "blue", Minutes = r.Dimanche });

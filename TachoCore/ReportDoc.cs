@@ -8,7 +8,7 @@ namespace TachoCore;
 /// Deux sorties : un PDF paginé, et des PNG muets (un par page).
 public class ReportDoc
 {
-    // Palette override (M4) : when set, resolve the two grays through it; the
+    // Palette override: when set, resolve the two grays through it; the
     // PDF path passes null and keeps exact light.
     private Palette? pal;
 
@@ -20,7 +20,7 @@ public class ReportDoc
     private SKColor Ink => pal is null ? SKColors.Black : Hex(pal.Fg);
     private SKColor LineC => pal is null ? SKColors.Black : Hex(pal.Line);
     private SKColor PaperC => pal is null ? SKColors.White : Hex(pal.Bg);
-    // Rapport.Tables emits the FIXED constants; map those (identity when no
+    // Reports emits the FIXED constants; map those (identity when no
     // palette → byte-identical PDF) to their themed counterparts.
     private SKColor Map(SKColor c) =>
         pal is null ? c :
@@ -122,7 +122,7 @@ public class ReportDoc
         public float Size = 8.5f;
         public float X;
         public bool LeftFirst;
-        public SKColor HeaderColor = Hex("#bbbbbb");
+        public SKColor HeaderColor = HeaderGrey;
         /// <summary>
         /// Header plus rows, each 2 × size tall, plus 6 after the table; e.g. 3 rows at 8.5 give 4
         /// × 17 + 6 = 74.
@@ -182,16 +182,10 @@ public class ReportDoc
                     // overflows it.
                     if (y + lines.Count * lh > H - Margin - 14) { NewP(); pg = pages.Last(); }
                     var yTop = y;
-                    if (t.Bg is { } bgc)
-                    {
-                        // Copied into a local so the closure does not depend on the pattern
-                        // variable.
-                        var bg = bgc; // local : ne pas capturer la boucle
+                    if (t.Bg is { } bg)
                         pg.Add(c => { using var pa = new SKPaint { Color = Map(bg) }; c.DrawRect(Margin, yTop, t.BgWidth, lines.Count * lh + 4, pa); });
-                    }
                     foreach (var line in lines)
                     {
-                        var ln = line; // local : ne pas capturer la boucle
                         // The baseline sits one font size plus 1 point below the top of the line.
                         var yy = y + t.Size + 1;
                         pg.Add(c =>
@@ -199,8 +193,8 @@ public class ReportDoc
                             using var pa = P(t.Size, t.Bold);
                             // Centred text is centred on the full page width. Text in a band is
                             // indented by 6 points inside its grey background.
-                            var x = t.Center ? (W - pa.MeasureText(ln)) / 2 : Margin + (t.Bg != null ? 6 : 0);
-                            c.DrawText(ln, x, yy, pa);
+                            var x = t.Center ? (W - pa.MeasureText(line)) / 2 : Margin + (t.Bg != null ? 6 : 0);
+                            c.DrawText(line, x, yy, pa);
                         });
                         y += lh;
                     }

@@ -57,7 +57,7 @@ public static class WeekChart
             var segs    = Reports.Clip(a.Timeline, from, to);
             // En nuit, à défaut de férié le jour même, celui du lendemain
             // est affiché précédé de « lendemain : ».
-            string? hol = Holidays.Name(day) ?? (night ? Holidays.Name(day.AddDays(1)) is { } h ? "lendemain : " + h : null!: null);
+            string? hol = Holidays.Name(day) ?? (night ? Holidays.Name(day.AddDays(1)) is { } h ? "lendemain : " + h : null : null);
             // Night mode takes the first service whose start falls inside the window, so a service
             // begun the evening before noon of the next day is never counted twice; day mode
             // matches on the service date.
@@ -156,9 +156,9 @@ public static class WeekChart
         // height will not match the painted lines; at least one line is reserved for the
         // no-service text.
         int lines = Math.Max(1, Wrap(d.Summary, p, width - LeftCol * s - 8 * s).Count);
-        // 50 covers the ticks, band and gap above the summary; each summary line adds Line.
-        // Example at s=1 with two lines: 50 + 38 + 10 = 98.
-        return (50f + lines * Line + Bottom) * s;
+        // Top, Ticks, Bar and Gap (50) cover the space above the summary; each summary line adds
+        // Line. Example at s=1 with two lines: 50 + 38 + 10 = 98.
+        return (Top + Ticks + Bar + Gap + lines * Line + Bottom) * s;
     }
 
     private static float LegendHeight(float width, float s)
@@ -312,7 +312,7 @@ public static class WeekChart
             // The band border is drawn last so the segments do not cover it.
             c.DrawRect(band, grid);
 
-            float ty = top + bandH + 7 * s;
+            float ty = top + bandH + Gap * s;
             var lines = Wrap(d.Summary, ticks, W);
             if (lines.Count == 0) c.DrawText("Pas de service", left, ty + 14 * s, small);
             foreach (var l in lines) { c.DrawText(l, left, ty + 14 * s, ticks); ty += Line * s; }
