@@ -64,13 +64,13 @@ public static class DddParser
             ?? d.Blocks.FirstOrDefault(x => x.Fid == fid && (x.Type == 0 || x.Type == 2));
 
         // Application identification → tailles d'enregistrement des fichiers d'activité
-        int vuSize = 0, surveySize = 0;
+        int vehicleRecords = 0, placeRecords = 0;
         var app = Get(EF_APP)?.Data;
         if (app != null && app.Length >= 10)
         {
-            vuSize = U16(app, 7);
+            vehicleRecords = U16(app, 7);
             // Gen2 stores the place record count on 2 bytes, while Gen1 uses one byte at offset 9.
-            surveySize = gen2 ? U16(app, 9) : app[9];
+            placeRecords = gen2 ? U16(app, 9) : app[9];
         }
 
         // Identification
@@ -109,7 +109,7 @@ public static class DddParser
             // The record size is derived from the total length divided by the record count. For
             // example, (1490-2)/31 gives 48, matching a Gen2 file. Anything other than 31 or 48
             // falls back to the generation default.
-            int rec = vuSize > 0 ? (veh.Length - 2) / Math.Max(1, vuSize) : (gen2 ? 48 : 31);
+            int rec = vehicleRecords > 0 ? (veh.Length - 2) / Math.Max(1, vehicleRecords) : (gen2 ? 48 : 31);
             if (rec is not 31 and not 48) rec = gen2 ? 48 : 31;
             for (int p = 2; p + rec <= veh.Length; p += rec)
             {
@@ -136,7 +136,7 @@ public static class DddParser
             int start, rec;
             // For Gen2 the record size is derived the same way as for vehicles; a result below 10
             // falls back to 21. Gen1 has a 1-byte pointer header and fixed 10-byte records.
-            if (gen2) { start = 2; rec = surveySize > 0 ? (plc.Length - 2) / surveySize : 21; if (rec < 10) rec = 21; }
+            if (gen2) { start = 2; rec = placeRecords > 0 ? (plc.Length - 2) / placeRecords : 21; if (rec < 10) rec = 21; }
             else { start = 1; rec = 10; }
             for (int p = start; p + rec <= plc.Length; p += rec)
             {
